@@ -155,6 +155,7 @@ namespace App.Strings
         public static string CachedString152() => "X";
         public static string CachedString153() => "Y";
         public static string CachedString154() => "Z";
+        public static string CachedString155() => "Example.exe document view up [offset]: directions as x,y,z, the offset in millimetres as x,y,z";
         public static string CachedString248() => "\u0007\u0005SCENE";
         public static string CachedString249() => "Scene start marker not found.";
         public static string CachedString250() => "END_SCENE";
