@@ -545,7 +545,7 @@ namespace Analysis
             // The declared length is capped to the bytes present. A stream under 2 bytes throws.
             return TextEncoding.GetString(data, 2, Math.Min(length, data.Length - 2));
         }
-        static byte[] ReadStream(RootStorage storage, string streamName)
+        internal static byte[] ReadStream(RootStorage storage, string streamName)
         {
             using CfbStream stream = storage.OpenStream(streamName);
             MemoryStream buffer = new MemoryStream();

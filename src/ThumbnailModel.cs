@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using App.Strings;
@@ -24,12 +23,7 @@ namespace Analysis
         {
             string text;
             using (RootStorage storage = RootStorage.OpenRead(path))
-            using (CfbStream stream = storage.OpenStream(StringTable.CachedString33()))
-            {
-                MemoryStream buffer = new MemoryStream();
-                stream.CopyTo(buffer);
-                text = Encoding.Latin1.GetString(buffer.ToArray());
-            }
+                text = Encoding.Latin1.GetString(DocumentStamper.ReadStream(storage, StringTable.CachedString33()));
             ThumbnailModel model = new ThumbnailModel();
             string value = StringTable.CachedString146();
             Match unitMatch = Regex.Match(text, Regex.Escape(StringTable.CachedString64()) + value + Regex.Escape(StringTable.CachedString51()));
