@@ -100,8 +100,9 @@ namespace Analysis
                     default:
                         throw new ThumbnailException($"{StringTable.CachedString251()}{record.RecordType.ToString(StringTable.CachedString131())}{StringTable.CachedString252()}{position - 1}");
                 }
-                // Rejects a payload whose declared length runs past the end of the buffer.
-                if (position > data.Length) throw new ThumbnailException(StringTable.CachedString253());
+                // Rejects a payload whose declared length is negative or runs past the end of the
+                // buffer; the unsigned compare also catches a length so large that position wraps.
+                if (record.Length < 0 || (uint)position > data.Length) throw new ThumbnailException(StringTable.CachedString253());
                 records.Add(record);
                 // Parsing stops at the first type-13 record containing the end marker; nothing
                 // after it is read, and a file without one throws below.
@@ -478,7 +479,8 @@ namespace Analysis
             {
                 (IntVector3 axis, Color color, string label) = item;
                 PointF tip = Project(origin, length, axis);
-                using Pen pen = new(color, fontSize < 10 ? 2f : 3f) { CustomEndCap = new AdjustableArrowCap(4f, 5f) };
+                using AdjustableArrowCap arrowCap = new(4f, 5f);
+                using Pen pen = new(color, fontSize < 10 ? 2f : 3f) { CustomEndCap = arrowCap };
                 graphics.DrawLine(pen, origin, tip);
                 // Labels sit at 1.28 times the arrow length, centred on their measured size.
                 PointF labelPoint = Project(origin, length * 1.28f, axis);

@@ -161,7 +161,7 @@ namespace App.Strings
         public static string CachedString250() => "END_SCENE";
         public static string CachedString251() => "Unknown record type 0x";
         public static string CachedString252() => " at position ";
-        public static string CachedString253() => "Record runs past the end of the scene.";
+        public static string CachedString253() => "Record length falls outside the scene.";
         public static string CachedString254() => "Scene end marker not found.";
         public static string CachedString255() => "Entity kind name missing.";
         public static string CachedString256() => "Entity kind '";
