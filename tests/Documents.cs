@@ -47,6 +47,10 @@ namespace Analysis.Tests
                         stream.Write(data, 0, data.Length);
             return path;
         }
+        /// <summary>
+        /// Writes a document that holds only the given document text, in a new folder.
+        /// </summary>
+        public static string WithText(string text) => Write(Path.Combine(Folder(), "Model" + StringTable.CachedString8()), (StringTable.CachedString33(), Latin1.GetBytes(text)));
         public static byte[] Read(string path, string name)
         {
             using RootStorage storage = RootStorage.OpenRead(path);

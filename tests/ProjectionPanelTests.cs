@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
-using App.Strings;
 using Xunit;
 namespace Analysis.Tests
 {
@@ -32,7 +30,7 @@ namespace Analysis.Tests
         static ThumbnailModel Model()
         {
             string text = "#1=UNIT('mm');#2=POINT((0.,0.,0.));#3=POINT((2.,1.,0.));#4=POINT((0.,0.,3.));";
-            return ThumbnailModel.LoadFromFile(Documents.Write(Path.Combine(Documents.Folder(), "Model.mdoc"), (StringTable.CachedString33(), Documents.Latin1.GetBytes(text))));
+            return ThumbnailModel.LoadFromFile(Documents.WithText(text));
         }
 
         [Fact]

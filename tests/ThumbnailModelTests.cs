@@ -1,5 +1,4 @@
 using System.Drawing;
-using App.Strings;
 using Xunit;
 namespace Analysis.Tests
 {
@@ -9,8 +8,7 @@ namespace Analysis.Tests
         public void LoadsUnitAndPointsForBoundsAndBitmap()
         {
             string text = "HEAD;PROV=T1\n@BODY\n#1=UNIT('inch');\n#2=POINT((0.,0.,0.));\n#3=POINT((2.,1.,0.));\n#4=POINT((5.,6.));\n@END\n";
-            string path = Documents.Write(System.IO.Path.Combine(Documents.Folder(), "Model.mdoc"), (StringTable.CachedString33(), Documents.Latin1.GetBytes(text)));
-            ThumbnailModel model = ThumbnailModel.LoadFromFile(path);
+            ThumbnailModel model = ThumbnailModel.LoadFromFile(Documents.WithText(text));
 
             Assert.Equal("inch", model.ModelName);
             // x -> (0,1,0), y -> (-1,0,0), then moved by (1,1): (2,1,0) lands at (0,3); the 2-D point is no model point.
@@ -26,8 +24,7 @@ namespace Analysis.Tests
         [Fact]
         public void DocumentWithoutPointsGivesNoModel()
         {
-            string path = Documents.Write(System.IO.Path.Combine(Documents.Folder(), "Empty.mdoc"), (StringTable.CachedString33(), Documents.Latin1.GetBytes("#1=UNIT('cm');")));
-            Assert.Null(ThumbnailModel.LoadFromFile(path));
+            Assert.Null(ThumbnailModel.LoadFromFile(Documents.WithText("#1=UNIT('cm');")));
         }
     }
 }
