@@ -1,9 +1,3 @@
-using global::System;
-using global::System.Collections.Generic;
-using global::System.Linq;
-using global::System.Text;
-using global::System.Threading.Tasks;
-
 namespace Analysis {
 	/// <summary>
 	/// Unset is the zero value, so default(Mode) yields it.
