@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using App.Strings;
@@ -116,7 +115,6 @@ namespace Analysis
         /// <summary>
         /// Passed by ref so the helpers share one state without copying the struct.
         /// </summary>
-        [StructLayout(LayoutKind.Auto)]
         private struct ParseState
         {
             public byte[] Data;
@@ -475,9 +473,8 @@ namespace Analysis
         private void DrawAxes(Graphics graphics, PointF origin, float length, IntVector3 xAxis, IntVector3 yAxis, IntVector3 zAxis, float fontSize)
         {
             using Font labelFont = new Font(Font.FontFamily, fontSize, FontStyle.Bold);
-            foreach ((IntVector3, Color, string) item in new[] { (xAxis, XAxisColor, StringTable.CachedString152()), (yAxis, YAxisColor, StringTable.CachedString153()), (zAxis, ZAxisColor, StringTable.CachedString154()) })
+            foreach ((IntVector3 axis, Color color, string label) in new[] { (xAxis, XAxisColor, StringTable.CachedString152()), (yAxis, YAxisColor, StringTable.CachedString153()), (zAxis, ZAxisColor, StringTable.CachedString154()) })
             {
-                (IntVector3 axis, Color color, string label) = item;
                 PointF tip = Project(origin, length, axis);
                 using AdjustableArrowCap arrowCap = new(4f, 5f);
                 using Pen pen = new(color, fontSize < 10 ? 2f : 3f) { CustomEndCap = arrowCap };
