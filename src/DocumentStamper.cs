@@ -176,8 +176,8 @@ namespace Analysis
                     body = InsertMarkers(body, ComputeModelBounds(sourcePath, firstPoint, normal, secondPoint, shift, unitScale));
                     body = Regex.Replace(body, StringTable.CachedString65(), StringTable.CachedString66());
                     WriteStream(storage, StringTable.CachedString33(), TextEncoding.GetBytes(head + StringTable.CachedString35() + body));
-                    WriteStream(storage, StringTable.CachedString67(), ReplaceRecord(ReadStream(storage, StringTable.CachedString67()), StringTable.CachedString37(), cameraSettings, null, null));
-                    byte[] previewRecords = ReplaceRecord(ReadStream(storage, StringTable.CachedString68()), StringTable.CachedString37(), cameraSettings, null, null);
+                    WriteStream(storage, StringTable.CachedString67(), ReplaceRecord(ReadStream(storage, StringTable.CachedString67()), StringTable.CachedString37(), cameraSettings));
+                    byte[] previewRecords = ReplaceRecord(ReadStream(storage, StringTable.CachedString68()), StringTable.CachedString37(), cameraSettings);
                     previewRecords = ReplaceRecord(previewRecords, StringTable.CachedString69(), null, StringTable.CachedString70(), targetName);
                     WriteStream(storage, StringTable.CachedString68(), previewRecords);
                     // When not transformed, the template's constraint stream is emptied, so the
@@ -187,8 +187,8 @@ namespace Analysis
                     using (CfbStream drivenStream = storage.OpenStream(StringTable.CachedString71())) drivenStream.SetLength(0);
                     // Unlike cameraSettings, which names the source location, this view entry
                     // names the copy's own drive and directory plus a fresh upper-case GUID.
-                    string archive = $"{StringTable.CachedString28()}{cameraPosition}{StringTable.CachedString29()}{targetDrive}{StringTable.CachedString30()}{targetDirectory}{StringTable.CachedString31()}{Guid.NewGuid().ToString().ToUpperInvariant()}{StringTable.CachedString72()}";
-                    WriteStream(storage, StringTable.CachedString13(), WithLengthPrefix(TextEncoding.GetBytes(archive)));
+                    string viewText = $"{StringTable.CachedString28()}{cameraPosition}{StringTable.CachedString29()}{targetDrive}{StringTable.CachedString30()}{targetDirectory}{StringTable.CachedString31()}{Guid.NewGuid().ToString().ToUpperInvariant()}{StringTable.CachedString72()}";
+                    WriteStream(storage, StringTable.CachedString13(), WithLengthPrefix(TextEncoding.GetBytes(viewText)));
                     storage.Flush();
                 }
             }
@@ -210,8 +210,7 @@ namespace Analysis
         /// </summary>
         static void CreateCopyFromPreview(string sourcePath, string targetPath, string cameraPosition, byte[] previewData, double[] bounds)
         {
-            string targetDrive, targetDirectory, targetName;
-            SplitPath(targetPath, out targetDrive, out targetDirectory, out targetName);
+            SplitPath(targetPath, out string targetDrive, out string targetDirectory, out string targetName);
             File.Copy(sourcePath, targetPath, false);
             try
             {
@@ -233,7 +232,7 @@ namespace Analysis
                         body = Regex.Replace(body, StringTable.CachedString65(), StringTable.CachedString66());
                         WriteStream(storage, StringTable.CachedString33(), TextEncoding.GetBytes(head + StringTable.CachedString35() + body));
                     }
-                    if (nameMatch.Success)
+                    else
                     {
                         string oldName = nameMatch.Groups[1].Value, newName = Escape(targetName);
                         body = body.Replace(StringTable.CachedString50() + oldName + StringTable.CachedString51(), StringTable.CachedString50() + newName + StringTable.CachedString51());
@@ -246,8 +245,8 @@ namespace Analysis
                         if (!oldName.Contains(StringTable.CachedString75()) && !oldName.Contains(StringTable.CachedString76())) try { WriteStream(storage, StringTable.CachedString68(), ReplaceRecord(ReadStream(storage, StringTable.CachedString68()), StringTable.CachedString69(), null, oldName, targetName)); } catch (InvalidOperationException) { }
                     }
                 }
-                string archive = $"{StringTable.CachedString28()}{cameraPosition}{StringTable.CachedString29()}{targetDrive}{StringTable.CachedString30()}{targetDirectory}{StringTable.CachedString31()}{Guid.NewGuid().ToString().ToUpperInvariant()}{StringTable.CachedString72()}";
-                WriteStream(storage, StringTable.CachedString13(), WithLengthPrefix(TextEncoding.GetBytes(archive)));
+                string viewText = $"{StringTable.CachedString28()}{cameraPosition}{StringTable.CachedString29()}{targetDrive}{StringTable.CachedString30()}{targetDirectory}{StringTable.CachedString31()}{Guid.NewGuid().ToString().ToUpperInvariant()}{StringTable.CachedString72()}";
+                WriteStream(storage, StringTable.CachedString13(), WithLengthPrefix(TextEncoding.GetBytes(viewText)));
                 storage.Flush();
             }
             catch
@@ -464,10 +463,9 @@ namespace Analysis
         static string Escape(string text)
         {
             StringBuilder result = new StringBuilder();
-            string source = text;
-            for (int index = 0; index < source.Length; index++)
+            for (int index = 0; index < text.Length; index++)
             {
-                char character = source[index];
+                char character = text[index];
                 if (character == '\'') result.Append(StringTable.CachedString76());
                 else if (character == '\\') result.Append(StringTable.CachedString129());
                 else if (character >= 32 && character <= 126) result.Append(character);
