@@ -315,7 +315,7 @@ namespace Analysis
             {
                 ThumbnailModel model = ThumbnailModel.LoadFromFile(path);
                 if (null == model) return null;
-                string unit = model.ModelName.Trim().ToLowerInvariant();
+                string unit = model.UnitName.Trim().ToLowerInvariant();
                 // Unit names map to a millimetre factor by prefix: 1, 10, 25.4, 304.8 or 1000. An
                 // unrecognized unit gives null and no markers.
                 double factor = unit.StartsWith(StringTable.CachedString103()) ? 1 : unit.StartsWith(StringTable.CachedString26()) ? 10 : unit.StartsWith(StringTable.CachedString104()) ? 25.4 : unit.StartsWith(StringTable.CachedString105()) || unit.StartsWith(StringTable.CachedString106()) ? 304.8 : unit == StringTable.CachedString107() || unit.StartsWith(StringTable.CachedString108()) ? 1000 : 0;

@@ -14,7 +14,7 @@ namespace Analysis
     /// </summary>
     public class ThumbnailModel
     {
-        public string ModelName = StringTable.CachedString36();
+        public string UnitName = StringTable.CachedString36();
         readonly List<double[]> points = new List<double[]>();
         /// <summary>
         /// Null when the document text holds no 3-D point.
@@ -27,7 +27,7 @@ namespace Analysis
             ThumbnailModel model = new ThumbnailModel();
             string value = StringTable.CachedString146();
             Match unitMatch = Regex.Match(text, Regex.Escape(StringTable.CachedString64()) + value + Regex.Escape(StringTable.CachedString51()));
-            if (unitMatch.Success) model.ModelName = unitMatch.Groups[1].Value;
+            if (unitMatch.Success) model.UnitName = unitMatch.Groups[1].Value;
             string separator = Regex.Escape(StringTable.CachedString1());
             foreach (Match pointMatch in Regex.Matches(text, Regex.Escape(StringTable.CachedString84()) + value + separator + value + separator + value + Regex.Escape(StringTable.CachedString85())))
                 model.points.Add(new[] { ParseNumber(pointMatch.Groups[1].Value), ParseNumber(pointMatch.Groups[2].Value), ParseNumber(pointMatch.Groups[3].Value) });

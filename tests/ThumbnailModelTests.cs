@@ -10,7 +10,7 @@ namespace Analysis.Tests
             string text = "HEAD;PROV=T1\n@BODY\n#1=UNIT('inch');\n#2=POINT((0.,0.,0.));\n#3=POINT((2.,1.,0.));\n#4=POINT((5.,6.));\n@END\n";
             ThumbnailModel model = ThumbnailModel.LoadFromFile(Documents.WithText(text));
 
-            Assert.Equal("inch", model.ModelName);
+            Assert.Equal("inch", model.UnitName);
             // x -> (0,1,0), y -> (-1,0,0), then moved by (1,1): (2,1,0) lands at (0,3); the 2-D point is no model point.
             Assert.Equal(new double[] { 0, 1, 1, 3 }, model.ComputeBounds(new(0, 1, 0), new(-1, 0, 0), new(0, 0, 1), new double[] { 1, 1, 0 }));
             using Bitmap bitmap = model.RenderBitmap(40, 30, new(1, 0, 0), new(1, 0, 0), new(0, 1, 0));
