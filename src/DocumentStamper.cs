@@ -490,7 +490,7 @@ namespace Analysis
             string text;
             if (null == oldValue)
             {
-                int markerIndex = IndexOf(data, TextEncoding.GetBytes(marker), 0);
+                int markerIndex = IndexOf(data, TextEncoding.GetBytes(marker));
                 if (markerIndex < 2) throw new InvalidOperationException(StringTable.CachedString135());
                 start = markerIndex - 2;
                 // The two bytes just before the marker are read as a big-endian length, so the
@@ -502,7 +502,7 @@ namespace Analysis
             else
             {
                 byte[] oldBytes = TextEncoding.GetBytes(oldValue);
-                int markerIndex = IndexOf(data, TextEncoding.GetBytes(marker), 0);
+                int markerIndex = IndexOf(data, TextEncoding.GetBytes(marker));
                 int valueIndex = markerIndex < 0 ? -1 : IndexOf(data, oldBytes, markerIndex);
                 // In value mode, oldValue is looked for only after the marker, and only the single
                 // byte just before it is compared with its length. The two prefix bytes before the
